@@ -125,7 +125,7 @@ using System.IO;
                     // text passes through unchanged.
                     if (build >= 22000)
                     {
-                        product = product.Replace("Windows 10", "Windows 11", StringComparison.Ordinal);
+                        product = product.Replace("Windows 10", "Windows 11");
                     }
 
                     report.OsCaption = product;
@@ -304,21 +304,22 @@ using System.IO;
         // Compared ignoring case, so a .lnk reached from two roots is counted and checked only
         // once.
         var seen_paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // GetTypeFromProgID returns null when the ProgID is not registered, and creating the
-        // instance can also throw. Both cases leave shell null.
-        Type? shell_type = Type.GetTypeFromProgID("WScript.Shell");
+        // GetTypeFromProgID returns null when the ProgID is not registered and throws where the
+        // runtime has no COM, and creating the instance can also throw. All cases leave shell null.
+        Type? shell_type = null;
         object? shell = null;
 
-        if (shell_type is not null)
+        try
         {
-            try
+            shell_type = Type.GetTypeFromProgID("WScript.Shell");
+            if (shell_type is not null)
             {
                 shell = Activator.CreateInstance(shell_type);
             }
-            catch
-            {
-                shell = null;
-            }
+        }
+        catch
+        {
+            shell = null;
         }
 
         // Without the COM reader no shortcut can be inspected. A single issue named after the
