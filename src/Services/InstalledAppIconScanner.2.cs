@@ -810,7 +810,9 @@ public static class InstalledAppIconScanner
 
     private static bool IsUnderWindowsDirectory(string path)
     {
-        if (string.IsNullOrWhiteSpace(path))
+        // Where the Windows folder is unknown (it is empty under Mono) no path lies inside it,
+        // as every path starts with the empty string.
+        if (string.IsNullOrWhiteSpace(path) || WindowsRoot.Length == 0)
         {
             return false;
         }
