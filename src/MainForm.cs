@@ -136,7 +136,7 @@ public sealed class MainForm : Form
                   $"{apps.RepairableCount} repairable, {apps.ManualCount} manual");
         lines.AddRange(apps.Issues.Select(issue =>
             $"  [{issue.Hive}] {issue.DisplayName}: \"{issue.CurrentIconSpec}\" {issue.State}" +
-            $" -> proposed \"{issue.ProposedIconSpec}\" from {issue.ProposedSource}"));
+            $" -> proposed {issue.ProposedIconSpec} from {issue.ProposedSource}"));
 
         return lines;
     }
