@@ -3,6 +3,10 @@ using IconDoctor.Services;
 using Microsoft.Win32;
 using Xunit;
 
+// IconHealthService.Scan in IconCacheTests reads the Uninstall keys that these tests write, and
+// Mono's registry keys are not safe to share between threads, so the test classes run in turn.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IconDoctor.Tests;
 
 /// <summary>
