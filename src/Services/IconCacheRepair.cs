@@ -76,8 +76,10 @@ namespace IconDoctor.Services;
                 UseShellExecute = true
             };
 
-            // A failed start returns false with no further polling.
-            Process.Start(start_info);
+            // A failed start returns false with no further polling. The using only frees the handle.
+            using (Process.Start(start_info))
+            {
+            }
         }
         catch
         {

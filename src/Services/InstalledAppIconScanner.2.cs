@@ -820,8 +820,9 @@ public static class InstalledAppIconScanner
         try
         {
             // Resolving to a full path first means relative paths and ".." segments are compared
-            // in their resolved form, and an invalid path gives false.
-            return Path.GetFullPath(path).StartsWith(WindowsRoot, StringComparison.OrdinalIgnoreCase);
+            // in their resolved form, and an invalid path gives false. The separator added lets the
+            // Windows folder itself match.
+            return EnsureTrailingSeparator(Path.GetFullPath(path)).StartsWith(WindowsRoot, StringComparison.OrdinalIgnoreCase);
         }
         catch
         {
