@@ -11,27 +11,27 @@ using System.IO;
 
 namespace IconDoctor.Services;
 
- /// <summary>
- /// REPAIR / mutation side, separate from the read-only scan. Restarting
- /// explorer does NOT clear the icon cache — cache deletion is what actually
- /// fixes stuck icons.
- /// </summary>
- public static class IconCacheRepair
- {
-     public static bool StopExplorer()
-     {
-         Process[] explorer_processes = Process.GetProcessesByName("explorer");
-         if (explorer_processes.Length == 0)
-         {
-             // false means no explorer was found to stop. true only means the kills were issued,
-             // not that every process exited.
-             return false;
-         }
+/// <summary>
+/// REPAIR / mutation side, separate from the read-only scan. Restarting
+/// explorer does NOT clear the icon cache — cache deletion is what actually
+/// fixes stuck icons.
+/// </summary>
+public static class IconCacheRepair
+{
+    public static bool StopExplorer()
+    {
+        Process[] explorer_processes = Process.GetProcessesByName("explorer");
+        if (explorer_processes.Length == 0)
+        {
+            // false means no explorer was found to stop. true only means the kills were issued,
+            // not that every process exited.
+            return false;
+        }
 
-         KillProcesses(explorer_processes);
+        KillProcesses(explorer_processes);
 
-         return true;
-     }
+        return true;
+    }
 
     /// <summary>
     /// Kills every explorer.exe process, waits for Windows to respawn it, and
@@ -102,12 +102,12 @@ namespace IconDoctor.Services;
     }
 
     /// <summary>
-     /// Clears the classic per-user icon cache:
-     ///   LocalAppData\IconCache.db  +  LocalAppData\Microsoft\Windows\Explorer\iconcache_*.db
-     /// optionally thumbcache_*.db as well.
-     /// Files that are still locked after the first pass are retried once after
-     /// the shell hosts holding them have been stopped.
-     /// </summary>
+    /// Clears the classic per-user icon cache:
+    ///   LocalAppData\IconCache.db  +  LocalAppData\Microsoft\Windows\Explorer\iconcache_*.db
+    /// optionally thumbcache_*.db as well.
+    /// Files that are still locked after the first pass are retried once after
+    /// the shell hosts holding them have been stopped.
+    /// </summary>
     public static ClearCacheResult ClearIconCache(bool includeThumbnails = false)
     {
         List<FileInfo> cache_files = IconHealthService.GetIconCacheFiles(includeThumbnails);
@@ -161,7 +161,7 @@ namespace IconDoctor.Services;
         }
 
         return result;
-     }
+    }
 
     // --- Internals ---
 

@@ -10,47 +10,47 @@
 using System.Diagnostics;
 using System.IO;
 
- namespace IconDoctor.Services;
+namespace IconDoctor.Services;
 
- /// <summary>
- /// Read-only scan of icon-related health. Nothing in here writes to registry,
- /// deletes cache files, or touches shortcuts — repairs live in IconCacheRepair.
- /// Shortcut scanning goes through WScript.Shell so link .ico/dll/exe paths can be checked.
- /// </summary>
- public static class IconHealthService
- {
-     /// <summary>Async entry point so the window can scan without freezing the UI thread.</summary>
-     public static Task<HealthReport> ScanAsync() => Task.Run(Scan);
+/// <summary>
+/// Read-only scan of icon-related health. Nothing in here writes to registry,
+/// deletes cache files, or touches shortcuts — repairs live in IconCacheRepair.
+/// Shortcut scanning goes through WScript.Shell so link .ico/dll/exe paths can be checked.
+/// </summary>
+public static class IconHealthService
+{
+    /// <summary>Async entry point so the window can scan without freezing the UI thread.</summary>
+    public static Task<HealthReport> ScanAsync() => Task.Run(Scan);
 
-     /// <summary>
-     /// Runs synchronously on the calling thread. No section reads another section's output, so the
-     /// order only decides which fields are filled first.
-     /// </summary>
-     public static HealthReport Scan()
-     {
-         // Machine and user names are set first, so a report still identifies its source even if
-         // every later probe comes back empty.
-         var report = new HealthReport
-         {
-             MachineName = Environment.MachineName,
-             UserName = Environment.UserName
-         };
+    /// <summary>
+    /// Runs synchronously on the calling thread. No section reads another section's output, so the
+    /// order only decides which fields are filled first.
+    /// </summary>
+    public static HealthReport Scan()
+    {
+        // Machine and user names are set first, so a report still identifies its source even if
+        // every later probe comes back empty.
+        var report = new HealthReport
+        {
+            MachineName = Environment.MachineName,
+            UserName = Environment.UserName
+        };
 
-         ReadWindowsVersion(report);
-         ReadIconAssociation(report);
-         ReadIconCache(report);
-         ReadProcesses(report);
-         ScanShortcuts(report);
-         report.InstalledApps = InstalledAppIconScanner.Scan();
+        ReadWindowsVersion(report);
+        ReadIconAssociation(report);
+        ReadIconCache(report);
+        ReadProcesses(report);
+        ScanShortcuts(report);
+        report.InstalledApps = InstalledAppIconScanner.Scan();
 
-         return report;
-     }
+        return report;
+    }
 
-     /// <summary>
-     /// All per-user icon cache files found under LocalAppData: the legacy
-     /// IconCache.db at the root plus iconcache_*.db (and thumbcache_*.db when
-     /// requested) under Microsoft\Windows\Explorer. Probes are best-effort.
-     /// </summary>
+    /// <summary>
+    /// All per-user icon cache files found under LocalAppData: the legacy
+    /// IconCache.db at the root plus iconcache_*.db (and thumbcache_*.db when
+    /// requested) under Microsoft\Windows\Explorer. Probes are best-effort.
+    /// </summary>
     public static List<FileInfo> GetIconCacheFiles(bool includeThumbnails = false)
     {
         List<FileInfo> result = new List<FileInfo>();
